@@ -255,7 +255,9 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 
         public Task<GattCommunicationStatus> WriteValueAsync(IBuffer value)
         {
-            return Task.Run(() => Device.Armband.Write(this, ((ByteBuffer)value).Bytes));
+            // Writes reach the armband in the order they are made, as the radio queues them.
+            GattCommunicationStatus status = Device.Armband.Write(this, ((ByteBuffer)value).Bytes);
+            return Task.Run(() => status);
         }
 
         public Task<GattDescriptorsResult> GetDescriptorsForUuidAsync(Guid descriptorUuid)
@@ -265,7 +267,8 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 
         public Task<GattCommunicationStatus> WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue clientCharacteristicConfigurationDescriptorValue)
         {
-            return Task.Run(() => Device.Armband.Subscribe(this, clientCharacteristicConfigurationDescriptorValue));
+            GattCommunicationStatus status = Device.Armband.Subscribe(this, clientCharacteristicConfigurationDescriptorValue);
+            return Task.Run(() => status);
         }
 
         internal void Notify(byte[] value)

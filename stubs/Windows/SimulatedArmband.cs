@@ -72,6 +72,8 @@ namespace Windows.Devices.Bluetooth.Simulation
         public byte LastVibration { get; private set; }
         public byte SleepMode { get; private set; }
 
+        public bool IsConnected { get { return connection != null; } }
+
         /// <summary>
         /// The armbands that MYO_SIM_ARMBANDS names now; an armband keeps its state for as long as
         /// its address stays named.
