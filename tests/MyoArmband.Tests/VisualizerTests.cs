@@ -139,7 +139,7 @@ namespace MyoArmbandTests
         }
 
         [Fact]
-        public void RecorderHoldsOneRecordingUntilSavedOrReset()
+        public void RecorderHoldsOneRecordingUntilSaved()
         {
             var recorder = new Recorder(null);
             var stream = new MemoryStream();
