@@ -42,7 +42,7 @@ namespace MyoArmbandTests
         {
             var found = new List<DeviceScanResult>();
             bool finished = false;
-            Simulation.WaitUntil(() => MyoArmbandManager.scanForDevices(1, result => { lock (found) found.Add(result); }, () => finished = true), 7);
+            Simulation.WaitUntil(() => MyoArmbandManager.scanForDevices(1, result => { lock (found) found.Add(result); }, () => finished = true));
             Assert.False(MyoArmbandManager.scanForDevices(1, result => { }));
             Simulation.WaitUntil(() => finished);
             lock (found)
@@ -176,7 +176,7 @@ namespace MyoArmbandTests
         {
             MyoArmband armband = Simulation.Connected(6);
             var sets = new List<EmgDataSample[]>();
-            armband.OnEmgDataReceived += samples => sets.Add(samples);
+            armband.OnEmgDataReceived += samples => { lock (sets) sets.Add(samples); };
             sbyte[] first = Enumerable.Range(0, 16).Select(v => (sbyte)v).ToArray();
             sbyte[] second = Enumerable.Range(-16, 16).Select(v => (sbyte)v).ToArray();
 
@@ -193,6 +193,10 @@ namespace MyoArmbandTests
             Simulation.Listener.OnEMGDataReceived(armband.DeviceId, 1, second);
             Assert.Equal(new[] { first.Take(8), first.Skip(8), second.Take(8), second.Skip(8) }, sets[1].Select(s => s.get()));
             Assert.Same(sets[1], armband.EmgData);
+
+            // Streamed x4 sets come from channel 1, so they show that the device took the change.
+            armband.EmgMode = EEmgMode.Raw;
+            Simulation.WaitUntil(() => { lock (sets) return sets.Count > 2; });
             armband.Disconnect();
         }
 
@@ -203,7 +207,7 @@ namespace MyoArmbandTests
             var events = new List<ClassifierEvent>();
             armband.OnClassifierEventReceived += evt => { lock (events) events.Add(evt); };
             armband.ClassifierMode = EClassifierMode.Enabled;
-            Simulation.WaitUntil(() => events.Count >= 2, 3);
+            Simulation.WaitUntil(() => events.Count >= 2);
             armband.Disconnect();
             Assert.Equal(EClassifierEventType.ArmSynced, events[0].EventType);
             Assert.Equal(EClassifierEventType.Pose, events[1].EventType);

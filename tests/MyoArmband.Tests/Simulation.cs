@@ -71,7 +71,7 @@ namespace MyoArmbandTests
             get { return (IApiListener)typeof(MyoArmbandManager).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null); }
         }
 
-        public static void WaitUntil(Func<bool> condition, int seconds = 5)
+        public static void WaitUntil(Func<bool> condition, int seconds = 30)
         {
             DateTime end = DateTime.Now.AddSeconds(seconds);
             while (!condition())

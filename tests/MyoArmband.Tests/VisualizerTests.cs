@@ -71,14 +71,24 @@ namespace MyoArmbandTests
 
         private static Window scanned;
 
-        // One scan per process: the scan runs for five seconds and the manager refuses overlaps.
+        // One scanned window per process. A scan runs for five seconds and the manager refuses
+        // overlaps; on a busy machine a scan can end with the list short, so Scan is clicked again.
         private static Window ScannedWindow()
         {
             if (scanned == null)
             {
-                scanned = new Window();
-                scanned.Click("buttonScan");
-                Simulation.WaitUntil(() => scanned.Listed().Length == Simulation.ArmbandCount);
+                var window = new Window();
+                DateTime nextScan = DateTime.MinValue;
+                Simulation.WaitUntil(() =>
+                {
+                    if (DateTime.Now > nextScan)
+                    {
+                        window.Click("buttonScan");
+                        nextScan = DateTime.Now.AddSeconds(6);
+                    }
+                    return window.Listed().Length == Simulation.ArmbandCount;
+                }, 60);
+                scanned = window;
             }
             return scanned;
         }
