@@ -20,6 +20,9 @@ namespace MyoArmbandVisualizer
         // Armbands whose events this window already handles, so connecting again doesn't add
         // a second handler.
         private readonly HashSet<MyoArmband> subscribedArmbands = new HashSet<MyoArmband>();
+        // The newest list from the scan's thread. Mono may run posted calls out of order, so each
+        // posted refresh shows this one rather than the list it was posted with.
+        private volatile Armband[] latestArmbands;
 
         public Form1()
         {
@@ -33,7 +36,8 @@ namespace MyoArmbandVisualizer
             // Found devices arrive on the scan's thread.
             if (InvokeRequired)
             {
-                runOnUiThread(() => refreshDeviceList(armbands));
+                latestArmbands = armbands;
+                runOnUiThread(() => refreshDeviceList(latestArmbands));
                 return;
             }
             object selected = listBoxDevices.SelectedItem;

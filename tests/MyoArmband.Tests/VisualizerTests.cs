@@ -73,21 +73,31 @@ namespace MyoArmbandTests
 
         // One scanned window per process. A scan runs for five seconds and the manager refuses
         // overlaps; on a busy machine a scan can end with the list short, so Scan is clicked again.
+        // A window that never gets its full list is closed, as Mono can hang when a second window
+        // opens beside it.
         private static Window ScannedWindow()
         {
             if (scanned == null)
             {
                 var window = new Window();
                 DateTime nextScan = DateTime.MinValue;
-                Simulation.WaitUntil(() =>
+                try
                 {
-                    if (DateTime.Now > nextScan)
+                    Simulation.WaitUntil(() =>
                     {
-                        window.Click("buttonScan");
-                        nextScan = DateTime.Now.AddSeconds(6);
-                    }
-                    return window.Listed().Length == Simulation.ArmbandCount;
-                }, 60);
+                        if (DateTime.Now > nextScan)
+                        {
+                            window.Click("buttonScan");
+                            nextScan = DateTime.Now.AddSeconds(6);
+                        }
+                        return window.Listed().Length == Simulation.ArmbandCount;
+                    }, 60);
+                }
+                catch
+                {
+                    window.Dispose();
+                    throw;
+                }
                 scanned = window;
             }
             return scanned;
