@@ -1,3 +1,4 @@
+using SelneTor.MyoArmbandAPI.ApiAdapter;
 using SelneTor.MyoArmbandAPI.Armband;
 using SelneTor.MyoArmbandAPI.Manager;
 using SelneTor.MyoArmbandAPI.UWP;
@@ -30,6 +31,59 @@ namespace MyoArmbandTests
             try
             {
                 domain.DoCallBack(InitializeRules);
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        /// <summary>
+        /// An adapter that accepts scans only when told to and hands the rules its listener.
+        /// </summary>
+        private sealed class ScanAdapter : IApiAdapter
+        {
+            public IApiListener Listener;
+            public bool AcceptScans;
+            public void Initialize(IApiListener listener) { Listener = listener; }
+            public bool ScanForDevices(int duration) { return AcceptScans; }
+            public bool ShutDown() { return true; }
+            public bool Create(ulong deviceAddress) { return true; }
+            public bool Connect(string deviceId) { return true; }
+            public bool Disconnect(string deviceId) { return true; }
+            public bool UpdateBatteryLevel(string deviceId) { return true; }
+            public bool SetModes(string deviceId, byte imuCode, byte emgCode, byte classifierCode) { return true; }
+            public bool SetEmgResolution(string deviceId, byte channels) { return true; }
+            public bool Vibrate(string deviceId, byte vibrationCode) { return true; }
+            public bool SetSleepMode(string deviceId, byte sleepCode) { return true; }
+        }
+
+        // Runs in a fresh application domain, where the manager can take the adapter above.
+        private static void ScanRules()
+        {
+            var adapter = new ScanAdapter();
+            MyoArmbandManager.initialize(adapter);
+            Assert.False(MyoArmbandManager.scanForDevices(1, result => { }));
+            adapter.AcceptScans = true;
+            var found = new List<string>();
+            bool nextStarted = false, nextFinished = false;
+            Assert.True(MyoArmbandManager.scanForDevices(1, result => { }, () =>
+                nextStarted = MyoArmbandManager.scanForDevices(1, result => found.Add(result.DeviceId), () => nextFinished = true)));
+            adapter.Listener.OnDeviceScanFinished();
+            adapter.Listener.OnDeviceFound("Myo", 0xa1b2UL);
+            adapter.Listener.OnDeviceScanFinished();
+            Assert.True(nextStarted);
+            Assert.Equal(new[] { "a1b2" }, found);
+            Assert.True(nextFinished);
+        }
+
+        [Fact]
+        public void ScansRunAfterARefusedScanAndFromAFinishedCallback()
+        {
+            AppDomain domain = AppDomain.CreateDomain("scan", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                domain.DoCallBack(ScanRules);
             }
             finally
             {

@@ -90,8 +90,8 @@ namespace SelneTor.MyoArmbandAPI.Manager
 
         /// <summary>
         /// Only one scan at a time; a second call returns false and leaves the first scan's
-        /// callbacks in place. The scanning flag is cleared only by OnDeviceScanFinished, so if the
-        /// adapter reports failure here the flag stays set.
+        /// callbacks in place. The scanning flag is cleared by OnDeviceScanFinished, or here if the
+        /// adapter reports failure.
         /// </summary>
         public static bool scanForDevices(int durationInSeconds, DeviceFoundCallback foundCallback, DeviceScanFinishedCallback finishedCallback)
         {
@@ -105,7 +105,12 @@ namespace SelneTor.MyoArmbandAPI.Manager
             mgr.scanning = true;
             mgr.deviceFoundCallback = foundCallback;
             mgr.deviceScanFinishedCallback = finishedCallback;
-            return mgr.apiAdapter.ScanForDevices(durationInSeconds);
+            bool started = mgr.apiAdapter.ScanForDevices(durationInSeconds);
+            if (!started)
+            {
+                mgr.scanning = false;
+            }
+            return started;
         }
 
         public static MyoArmband createArmband(DeviceScanResult scanResult)
@@ -204,17 +209,16 @@ namespace SelneTor.MyoArmbandAPI.Manager
 
         void IApiListener.OnDeviceScanFinished()
         {
-            // The flag is cleared before the finished callback runs, so that callback may start a
-            // new scan.
+            // The flag and callbacks are cleared before the finished callback runs, so that
+            // callback may start a new scan with its own callbacks.
             scanning = false;
-            if (deviceScanFinishedCallback != null)
-            {
-                deviceScanFinishedCallback();
-            }
-            // Clearing the callbacks after invoking them would also wipe callbacks set by a scan
-            // started inside the finished callback.
+            DeviceScanFinishedCallback finishedCallback = deviceScanFinishedCallback;
             deviceFoundCallback = null;
             deviceScanFinishedCallback = null;
+            if (finishedCallback != null)
+            {
+                finishedCallback();
+            }
         }
 
         void IApiListener.OnBatteryLevelUpdated(string deviceId, int batteryLevel)

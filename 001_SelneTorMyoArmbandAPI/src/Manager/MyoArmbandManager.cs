@@ -111,7 +111,13 @@ namespace SelneTor.MyoArmbandAPI.Manager
             instance.scanning = true;
             instance.deviceFoundCallback = foundCallback;
             instance.deviceScanFinishedCallback = finishedCallback;
-            return instance.apiAdapter.ScanForDevices(durationInSeconds);
+            // A scan the adapter refuses reports no finish, so the flag is cleared here.
+            bool started = instance.apiAdapter.ScanForDevices(durationInSeconds);
+            if (!started)
+            {
+                instance.scanning = false;
+            }
+            return started;
         }
 
         public static MyoArmband createArmband(DeviceScanResult scanResult)
@@ -213,12 +219,13 @@ namespace SelneTor.MyoArmbandAPI.Manager
 
         void IApiListener.OnDeviceScanFinished()
         {
-            // The flag and callbacks are cleared after invoking, so the next scan can start and a
-            // late hit from this scan goes nowhere.
+            // The flag and callbacks are cleared before invoking, so the finished callback can
+            // start the next scan with its own callbacks and a late hit from this scan goes nowhere.
             this.scanning = false;
-            this.deviceScanFinishedCallback?.Invoke();
+            DeviceScanFinishedCallback finishedCallback = this.deviceScanFinishedCallback;
             this.deviceFoundCallback = null;
             this.deviceScanFinishedCallback = null;
+            finishedCallback?.Invoke();
         }
 
         void IApiListener.OnBatteryLevelUpdated(string deviceId, int batteryLevel)
