@@ -411,19 +411,19 @@ namespace SelneTor.MyoArmbandAPI.UWP
 
                     if (characteristicResult.Status != GattCommunicationStatus.Success) return false;
 
-                    // The characteristic is stored before notifications are enabled. If a later
-                    // step fails here, a retry skips setup and never subscribes.
+                    // The characteristic is stored before notifications are enabled and cleared
+                    // again if a later step fails, so a retry sets it up anew.
                     IMUCharacteristic = characteristicResult.Characteristics[0];
 
                     // The descriptor lookup only checks that the configuration descriptor can be
                     // reached. The result is not used beyond its status.
                     GattDescriptorsResult descriptorResult = await IMUCharacteristic.GetDescriptorsForUuidAsync(CLIENT_CHARACTERISTIC_CONFIGURATION);
 
-                    if (descriptorResult.Status != GattCommunicationStatus.Success) return false;
+                    if (descriptorResult.Status != GattCommunicationStatus.Success) { IMUCharacteristic = null; return false; }
 
                     GattCommunicationStatus writeResult = await IMUCharacteristic.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.Notify);
 
-                    if (writeResult != GattCommunicationStatus.Success) return false;
+                    if (writeResult != GattCommunicationStatus.Success) { IMUCharacteristic = null; return false; }
 
                     IMUCharacteristic.ValueChanged += IMU_DataReceived;
                 }
@@ -460,13 +460,13 @@ namespace SelneTor.MyoArmbandAPI.UWP
 
                     GattDescriptorsResult descriptorResult = await ClassifierCharacteristic.GetDescriptorsForUuidAsync(CLIENT_CHARACTERISTIC_CONFIGURATION);
 
-                    if (descriptorResult.Status != GattCommunicationStatus.Success) return false;
+                    if (descriptorResult.Status != GattCommunicationStatus.Success) { ClassifierCharacteristic = null; return false; }
 
                     // The classifier uses Indicate, which the band must acknowledge, while the IMU
                     // and EMG channels use Notify.
                     GattCommunicationStatus writeResult = await ClassifierCharacteristic.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.Indicate);
 
-                    if (writeResult != GattCommunicationStatus.Success) return false;
+                    if (writeResult != GattCommunicationStatus.Success) { ClassifierCharacteristic = null; return false; }
 
                     ClassifierCharacteristic.ValueChanged += Classifier_DataReceived;
                 }
@@ -521,9 +521,8 @@ namespace SelneTor.MyoArmbandAPI.UWP
                         return false;
                     }
 
-                    // The slot is filled before the descriptor steps, so a failure after this
-                    // point leaves a characteristic stored with no handler. A later call then
-                    // treats it as established and skips it.
+                    // The slot is filled before the descriptor steps and cleared again if one of
+                    // them fails, so a later call sets the channel up anew.
                     EMGCharacteristic[index] = characteristicResult.Characteristics[0];
 
                     GattDescriptorsResult descriptorResult = await EMGCharacteristic[index].GetDescriptorsForUuidAsync(CLIENT_CHARACTERISTIC_CONFIGURATION);
@@ -531,6 +530,7 @@ namespace SelneTor.MyoArmbandAPI.UWP
                     if (descriptorResult.Status != GattCommunicationStatus.Success)
                     {
                         Console.WriteLine("Error on getting EMG Descriptor " + index + ": " + descriptorResult.Status);
+                        EMGCharacteristic[index] = null;
                         return false;
                     }
 
@@ -539,6 +539,7 @@ namespace SelneTor.MyoArmbandAPI.UWP
                     if (writeResult != GattCommunicationStatus.Success)
                     {
                         Console.WriteLine("Error on writing EMG Descriptor " + index + ": " + writeResult);
+                        EMGCharacteristic[index] = null;
                         return false;
                     }
 
