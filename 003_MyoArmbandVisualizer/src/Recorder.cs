@@ -87,8 +87,8 @@ namespace MyoArmbandVisualizer {
             {
                 DateTime start = recordedData[0].getTimestamp();
                 DateTime end = recordedData[recordedData.Count - 1].getTimestamp();
-                // Minutes is only the minutes part of the span, so 61 minutes shows as 01.
-                int minutes = (end - start).Minutes;
+                // Whole minutes of the span, hours included, so 61 minutes shows as 61.
+                int minutes = (int)(end - start).TotalMinutes;
                 int seconds = (end - start).Seconds;
                 return minutes.ToString("00") + ":" + seconds.ToString("00") + " (" + recordedData.Count.ToString() + ")";
             }
