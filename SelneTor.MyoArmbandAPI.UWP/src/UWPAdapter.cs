@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using SelneTor.MyoArmbandAPI.ApiAdapter;
+using SelneTor.MyoArmbandAPI.Armband;
 using Windows.Devices.Bluetooth;
 using Windows.Devices.Bluetooth.Advertisement;
 using Windows.Storage.Streams;
@@ -192,8 +193,8 @@ namespace SelneTor.MyoArmbandAPI.UWP
             try
             {
                 armband.disconnect();
-                // State 0 is reported only after disconnect returns without throwing.
-                apiListener.OnConnectionStateChanged(armband.DeviceId, 0);
+                // Disconnected is reported only after disconnect returns without throwing.
+                apiListener.OnConnectionStateChanged(armband.DeviceId, (int)EConnectionState.Disconnected);
             }
             catch (ObjectDisposedException ode)
             {

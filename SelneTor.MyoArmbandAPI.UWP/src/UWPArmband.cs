@@ -1,4 +1,5 @@
 using SelneTor.MyoArmbandAPI.ApiAdapter;
+using SelneTor.MyoArmbandAPI.Armband;
 using System;
 using System.Runtime.InteropServices.WindowsRuntime;
 using System.Threading.Tasks;
@@ -92,9 +93,9 @@ namespace SelneTor.MyoArmbandAPI.UWP
                 if (device == null)
                 {
                     Console.WriteLine("Device address not found!");
-                    // State code 3 is passed to the listener for every failed connect, 2 for
-                    // success, and 0 when the link drops later.
-                    apiListener.OnConnectionStateChanged(DeviceId, 3);
+                    // Failed is passed to the listener for every failed connect, Connected for
+                    // success, and Disconnected when the link drops later.
+                    apiListener.OnConnectionStateChanged(DeviceId, (int)EConnectionState.Failed);
                     return;
                 }
 
@@ -109,52 +110,52 @@ namespace SelneTor.MyoArmbandAPI.UWP
                 {
                     Console.WriteLine("Could not establish command service");
                     disconnect();
-                    apiListener.OnConnectionStateChanged(DeviceId, 3);
+                    apiListener.OnConnectionStateChanged(DeviceId, (int)EConnectionState.Failed);
                     return;
                 }
                 if (!await establishBatteryService())
                 {
                     Console.WriteLine("Could not establish battery service");
                     disconnect();
-                    apiListener.OnConnectionStateChanged(DeviceId, 3);
+                    apiListener.OnConnectionStateChanged(DeviceId, (int)EConnectionState.Failed);
                     return;
                 }
                 if (!await establishIMUService())
                 {
                     Console.WriteLine("Could not establish IMU service");
                     disconnect();
-                    apiListener.OnConnectionStateChanged(DeviceId, 3);
+                    apiListener.OnConnectionStateChanged(DeviceId, (int)EConnectionState.Failed);
                     return;
                 }
                 if (!await establishClassifierService())
                 {
                     Console.WriteLine("Could not establish classifier service");
                     disconnect();
-                    apiListener.OnConnectionStateChanged(DeviceId, 3);
+                    apiListener.OnConnectionStateChanged(DeviceId, (int)EConnectionState.Failed);
                     return;
                 }
                 if (!await establishEMGService(0))
                 {
                     Console.WriteLine("Could not establish EMG service");
                     disconnect();
-                    apiListener.OnConnectionStateChanged(DeviceId, 3);
+                    apiListener.OnConnectionStateChanged(DeviceId, (int)EConnectionState.Failed);
                     return;
                 }
 
                 //We've connected successfully.
-                apiListener.OnConnectionStateChanged(DeviceId, 2);
+                apiListener.OnConnectionStateChanged(DeviceId, (int)EConnectionState.Connected);
             }
             catch (ObjectDisposedException objectDisposedException)
             {
                 Console.WriteLine("Error: Object disposed");
                 disconnect();
-                apiListener.OnConnectionStateChanged(DeviceId, 3);
+                apiListener.OnConnectionStateChanged(DeviceId, (int)EConnectionState.Failed);
             }
             catch (Exception exception)
             {
                 Console.WriteLine("Something went wrong: " + exception.Message);
                 disconnect();
-                apiListener.OnConnectionStateChanged(DeviceId, 3);
+                apiListener.OnConnectionStateChanged(DeviceId, (int)EConnectionState.Failed);
             }
         }
 
@@ -168,7 +169,7 @@ namespace SelneTor.MyoArmbandAPI.UWP
                 {
                     disconnect();
 
-                    apiListener.OnConnectionStateChanged(DeviceId, 0);
+                    apiListener.OnConnectionStateChanged(DeviceId, (int)EConnectionState.Disconnected);
                     return;
                 }
             }
@@ -260,7 +261,7 @@ namespace SelneTor.MyoArmbandAPI.UWP
 
                 // Channels from the requested count up to 3 are closed, so a count of 4 or more
                 // closes nothing. A count of 0 closes channel 0 as well.
-                for (int i = channels; i < 4; i++)
+                for (int i = channels; i < EMGCharacteristic.Length; i++)
                 {
                     if (EMGCharacteristic[i] != null)
                     {
@@ -631,7 +632,7 @@ namespace SelneTor.MyoArmbandAPI.UWP
                 DataReader dataReader = DataReader.FromBuffer(args.CharacteristicValue);
                 Int32[] data = new Int32[10];
 
-                for (int i = 0; i < 10; i++)
+                for (int i = 0; i < data.Length; i++)
                 {
                     byte lo = dataReader.ReadByte();
                     byte hi = dataReader.ReadByte();
